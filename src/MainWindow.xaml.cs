@@ -26,7 +26,7 @@ namespace JalraTec {
     using Microsoft.CSharp.RuntimeBinder;
 
     public partial class MainWindow : Window {
-        private static string launcherConfigUrl = "https://evnevex.example/launcher/launcher_config.json";
+        private static string launcherConfigUrl = "https://gameserver.example/launcher/launcher_config.json";
         /// <summary>
         /// These static fields load at type initialisation, before any window exists.
         /// launcherUpdateInfo is computed from them at construction, then recomputed in

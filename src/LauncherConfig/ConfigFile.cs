@@ -165,7 +165,7 @@ namespace LauncherConfig
             {
                 expanded[index] = index == 3
                     ? CreateFallbackTestServer()
-                    : CreateFallbackServer("Server " + (index + 1), "0.0.0", "Server" + (index + 1), "https://server.example/launcher/client.zip", "", false, false);
+                    : CreateFallbackServer("Server " + (index + 1), "0.0.0", "Server" + (index + 1), "https://gameserver.example/launcher/client.zip", "", false, false);
             }
 
             config.servers = expanded;
@@ -180,17 +180,17 @@ namespace LauncherConfig
 
             if (string.IsNullOrWhiteSpace(config.websiteUrl))
             {
-                config.websiteUrl = "https://server.example";
+                config.websiteUrl = "https://gameserver.example";
             }
 
             if (string.IsNullOrWhiteSpace(config.changelogUrl))
             {
-                config.changelogUrl = "https://server.example/api/changelog.php";
+                config.changelogUrl = "https://gameserver.example/api/changelog.php";
             }
 
             if (string.IsNullOrWhiteSpace(config.playersOnlineUrl))
             {
-                config.playersOnlineUrl = "https://server.example/api/players-online.php";
+                config.playersOnlineUrl = "https://gameserver.example/api/players-online.php";
             }
         }
 
@@ -297,14 +297,14 @@ namespace LauncherConfig
                 genesisTitle = "Genesis",
                 genesisText = "EVNEVEX.NET is a hobby Tibia server project for returning players,\nor those who do not have enough time and do not want to spend a\nfortune on Global Tibia. Just a chill alternative!",
                 discordUrl = "https://discord.gg/example",
-                websiteUrl = "https://server.example",
-                changelogUrl = "https://server.example/api/changelog.php",
-                playersOnlineUrl = "https://server.example/api/players-online.php",
+                websiteUrl = "https://gameserver.example",
+                changelogUrl = "https://gameserver.example/api/changelog.php",
+                playersOnlineUrl = "https://gameserver.example/api/players-online.php",
                 servers = new[]
                 {
-                    CreateFallbackServer("S1 LONG TERM", "15.30", "S1Evnevex", "https://server.example/launcher/S1Evnevex.zip", "5248D7888A3621ECF1C99201372F3EDB898AC98F1C8C7B0E697BBAE135F68063", true),
-                    CreateFallbackServer("S2 RPG", "10.98", "S2RPGEvnevex", "https://server.example/launcher/S2RPGEvnevex.zip", "1A7B9911CC5406E7D6817013F32F3606C30A65605FAA6AF8B9AAB2D80646FB0C", false, false, false, "EvnevexRPG.exe", new string[] { }),
-                    CreateFallbackServer("S3 SEASON 3", "15.30", "S3Evnevex", "https://server.example/launcher/S3Evnevex.zip", "C0C2BD0720E7945F4374768E07CA249FBE9830B2CF481C9E2DDE19757F44B664", false),
+                    CreateFallbackServer("S1 LONG TERM", "15.30", "S1Evnevex", "https://gameserver.example/launcher/S1Evnevex.zip", "5248D7888A3621ECF1C99201372F3EDB898AC98F1C8C7B0E697BBAE135F68063", true),
+                    CreateFallbackServer("S2 RPG", "10.98", "S2RPGEvnevex", "https://gameserver.example/launcher/S2RPGEvnevex.zip", "1A7B9911CC5406E7D6817013F32F3606C30A65605FAA6AF8B9AAB2D80646FB0C", false, false, false, "EvnevexRPG.exe", new string[] { }),
+                    CreateFallbackServer("S3 SEASON 3", "15.30", "S3Evnevex", "https://gameserver.example/launcher/S3Evnevex.zip", "C0C2BD0720E7945F4374768E07CA249FBE9830B2CF481C9E2DDE19757F44B664", false),
                     CreateFallbackTestServer()
                 }
             };
@@ -312,7 +312,7 @@ namespace LauncherConfig
 
         private static ServerConfig CreateFallbackTestServer()
         {
-            return CreateFallbackServer("Test Server", "15.30-test", "TestServer", "https://server.example/launcher/TestEvnevex.zip", "642D300A3044852F3D0EAB3F148F27E56C3C314DC686D6C1353093698AC62020", false, false);
+            return CreateFallbackServer("Test Server", "15.30-test", "TestServer", "https://gameserver.example/launcher/TestEvnevex.zip", "642D300A3044852F3D0EAB3F148F27E56C3C314DC686D6C1353093698AC62020", false, false);
         }
 
         /// <summary>
