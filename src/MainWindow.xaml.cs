@@ -1251,8 +1251,8 @@ namespace JalraTec {
 
         private void BackupCurrentInstall(string serverPath, string stagingPath, string backupPath, HashSet<string> preservedPaths) {
             // The entry list is copied with ToArray before any moves, because the loop moves
-            // entries out of the directory it enumerates. Staging, backup and the downloaded
-            // client.zip stay in place, since the install still needs them.
+            // entries out of the directory it enumerates. Staging, backup, the update marker and
+            // the downloaded client.zip stay in place, since the install still needs them.
             foreach (string entry in Directory.EnumerateFileSystemEntries(serverPath).ToArray()) {
                 if (IsReservedUpdatePath(entry, stagingPath, backupPath) || String.Equals(entry, GetZipPathForRoot(serverPath), StringComparison.OrdinalIgnoreCase)) {
                     continue;
@@ -1262,8 +1262,8 @@ namespace JalraTec {
         }
 
         /// <summary>
-        /// Rollback first deletes everything non-preserved in the server folder except staging and
-        /// backup, then moves the backup contents back in. Preserved paths are skipped by
+        /// Rollback first deletes everything non-preserved in the server folder except staging,
+        /// backup and the update marker, then moves the backup contents back in. Preserved paths are skipped by
         /// DeleteFileSystemEntry, so player data survives a rollback as well.
         /// </summary>
         private void RestoreBackup(string serverPath, string stagingPath, string backupPath, HashSet<string> preservedPaths) {
@@ -1462,7 +1462,8 @@ namespace JalraTec {
 
         private bool IsReservedUpdatePath(string path, string stagingPath, string backupPath) {
             return String.Equals(path, stagingPath, StringComparison.OrdinalIgnoreCase)
-                || String.Equals(path, backupPath, StringComparison.OrdinalIgnoreCase);
+                || String.Equals(path, backupPath, StringComparison.OrdinalIgnoreCase)
+                || String.Equals(path, GetUpdateMarkerPath(Path.GetDirectoryName(stagingPath)), StringComparison.OrdinalIgnoreCase);
         }
 
         private string GetZipPathForRoot(string serverPath) {
