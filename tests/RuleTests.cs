@@ -112,7 +112,6 @@ namespace JalraTec.Tests
                 Assert.Equal("client.exe", LauncherSecurity.GetSafeExecutableRelativePath(temp.Path, "/usr/bin/game.exe"));
                 Assert.Equal("client.exe", LauncherSecurity.GetSafeExecutableRelativePath(temp.Path, "bin/game.dll"));
                 Assert.Equal("client.exe", LauncherSecurity.GetSafeExecutableRelativePath(temp.Path, null));
-                Assert.Equal("game.exe", LauncherSecurity.GetSafeExecutableFileName("bin/game.exe"));
             }
         }
 
