@@ -1263,12 +1263,13 @@ namespace JalraTec {
 
         /// <summary>
         /// Rollback first deletes everything non-preserved in the server folder except staging,
-        /// backup and the update marker, then moves the backup contents back in. Preserved paths are skipped by
-        /// DeleteFileSystemEntry, so player data survives a rollback as well.
+        /// backup, the update marker and the downloaded client.zip, then moves the backup contents
+        /// back in. Preserved paths are skipped by DeleteFileSystemEntry, so player data survives a
+        /// rollback as well.
         /// </summary>
         private void RestoreBackup(string serverPath, string stagingPath, string backupPath, HashSet<string> preservedPaths) {
             foreach (string entry in Directory.EnumerateFileSystemEntries(serverPath).ToArray()) {
-                if (IsReservedUpdatePath(entry, stagingPath, backupPath)) {
+                if (IsReservedUpdatePath(entry, stagingPath, backupPath) || String.Equals(entry, GetZipPathForRoot(serverPath), StringComparison.OrdinalIgnoreCase)) {
                     continue;
                 }
                 DeleteFileSystemEntry(entry, serverPath, preservedPaths);
