@@ -76,6 +76,7 @@ namespace JalraTec
 
             var result = new ConfigTransferResult { SharedPaths = sharedPaths };
             bool targetMutationStarted = false;
+            var changedPaths = new List<string>();
             try
             {
                 foreach (string relativePath in sharedPaths)
@@ -106,21 +107,23 @@ namespace JalraTec
                         MoveFileSystemEntry(targetPath, backupPath);
                     }
 
+                    // The path is recorded once its target entry is in backup, before the staged
+                    // entry moves in, so a failed move still restores it. Failures during staging
+                    // do not trigger a restore.
+                    changedPaths.Add(relativePath);
+                    targetMutationStarted = true;
                     Directory.CreateDirectory(Path.GetDirectoryName(targetPath));
                     MoveFileSystemEntry(stagedPath, targetPath);
-                    // This flag is set only after the first staged entry has replaced a target, so
-                    // failures during staging do not trigger a restore.
-                    targetMutationStarted = true;
                 }
 
                 return result;
             }
             catch
             {
-                // A restore runs only if the target was already changed. The original exception is
-                // always rethrown afterwards.
+                // A restore runs only if the target was already changed, and only for the paths
+                // that were changed. The original exception is always rethrown afterwards.
                 if (targetMutationStarted)
-                    RestoreTransferBackup(fullTarget, backupRoot, sharedPaths);
+                    RestoreTransferBackup(fullTarget, backupRoot, changedPaths.ToArray());
                 throw;
             }
             finally
