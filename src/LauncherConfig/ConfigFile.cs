@@ -260,7 +260,7 @@ namespace LauncherConfig
 
         /// <summary>
         /// Accepts either a full launcher config or a single bare server object. A full config with
-        /// an empty servers array also falls through and is read as a server object.
+        /// an empty or missing servers array is not read as a server object: it names no server.
         /// </summary>
         private static LauncherConfigFile LoadFromJson(string jsonString)
         {
@@ -273,7 +273,7 @@ namespace LauncherConfig
             // A single server is wrapped into a one-server config, taking its launcherVersion as
             // the launcher's.
             ServerConfig server = JsonConvert.DeserializeObject<ServerConfig>(jsonString);
-            if (server == null)
+            if (server == null || (parsed != null && parsed.servers != null) || (string.IsNullOrWhiteSpace(server.name) && string.IsNullOrWhiteSpace(server.clientFolder)))
             {
                 throw new InvalidOperationException("Launcher configuration is invalid.");
             }
