@@ -40,6 +40,13 @@ namespace JalraTec.Tests
                     Assert.Equal("https://gameserver.example/api/changelog.php", cached.changelogUrl);
                     Assert.Equal("https://gameserver.example/api/players-online.php", cached.playersOnlineUrl);
 
+                    // A full config whose servers array is empty or missing is not read as one server.
+                    foreach (string noServers in new[] { "{\"launcherVersion\":\"9.1\",\"servers\":[]}", "{\"launcherVersion\":\"9.1\",\"websiteUrl\":\"https://gameserver.example\"}" })
+                    {
+                        File.WriteAllText(cachePath, noServers);
+                        Assert.Equal("S1 LONG TERM", LauncherConfigFile.LoadFromFile(UnreachableConfigUrl).servers[0].name);
+                    }
+
                     File.Delete(cachePath);
                     LauncherConfigFile builtIn = LauncherConfigFile.LoadFromFile(UnreachableConfigUrl);
                     Assert.Equal(new[] { "S1 LONG TERM", "S2 RPG", "S3 SEASON 3", "Test Server" }, builtIn.servers.Select(server => server.name));
@@ -167,6 +174,17 @@ namespace JalraTec.Tests
                 Assert.Equal("12345", File.ReadAllText(Path.Combine(target, "characterdata", "hero", "bag.dat")));
                 Assert.False(Directory.Exists(Path.Combine(target, "screenshots")));
                 Assert.Equal(new[] { "characterdata", "conf" }, Directory.GetDirectories(target).Select(Path.GetFileName).OrderBy(name => name));
+
+                // When a later entry fails, the entry already replaced gets its backup back and an
+                // entry the source lacks stays.
+                string failing = Path.Combine(temp.Path, "S4");
+                temp.Write(Path.Combine("S4", "characterdata", "hero", "bag.dat"), "old");
+                temp.Write(Path.Combine("S4", "conf"), "a file where a folder is needed");
+                string kept = temp.Write(Path.Combine("S4", "settings.ini"), "target-only");
+                var server = new ServerConfig { preservePaths = new[] { "characterdata", "conf/keys.json", "settings.ini" } };
+                Assert.Throws<IOException>(() => ConfigTransferService.CopySharedPreservedData(source, failing, server, server));
+                Assert.Equal("old", File.ReadAllText(Path.Combine(failing, "characterdata", "hero", "bag.dat")));
+                Assert.Equal("target-only", File.ReadAllText(kept));
             }
         }
 
