@@ -2158,6 +2158,7 @@ namespace JalraTec {
 
             string script = String.Join(Environment.NewLine, new[] {
                 "@echo off",
+                "chcp 65001 >nul",
                 "setlocal",
                 "set \"EVNEVEX_PID=" + safeProcessId + "\"",
                 "set \"EVNEVEX_SOURCE=" + safeSourcePath + "\"",
@@ -2185,9 +2186,9 @@ namespace JalraTec {
                 "exit /b 0",
                 ""
             });
-            // The file is written as ASCII so cmd reads it without a byte-order mark. Paths
-            // containing non-ASCII characters would not survive this encoding.
-            File.WriteAllText(scriptPath, script, Encoding.ASCII);
+            // The file is written as UTF-8 without a byte-order mark, which cmd would misread.
+            // "chcp 65001" makes cmd read the lines after it as UTF-8, so non-ASCII paths survive.
+            File.WriteAllText(scriptPath, script, new UTF8Encoding(false));
             return scriptPath;
         }
 
