@@ -265,7 +265,7 @@ namespace JalraTec
             Uri parsed;
             // The address is parsed again from its absolute form so that relative or non-https
             // addresses are refused the same way strings are.
-            if (!TryCreateHttpsUri(uri == null ? null : uri.AbsoluteUri, out parsed))
+            if (!TryCreateHttpsUri(uri == null || !uri.IsAbsoluteUri ? null : uri.AbsoluteUri, out parsed))
             {
                 return false;
             }

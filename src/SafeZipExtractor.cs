@@ -150,6 +150,11 @@ namespace JalraTec
 
                 sawEntry = true;
                 string firstSegment = name.Split(Path.DirectorySeparatorChar)[0];
+                // A file at the top level means there is no root folder to strip.
+                if (!entry.IsDirectory && string.Equals(firstSegment, name, StringComparison.Ordinal))
+                {
+                    return "";
+                }
 
                 if (string.IsNullOrWhiteSpace(root))
                 {
