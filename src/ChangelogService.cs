@@ -89,7 +89,7 @@ namespace JalraTec
                     return new HashSet<int>();
                 }
 
-                if (new FileInfo(path).Length > 128 * 1024)
+                if (new FileInfo(path).Length > LauncherSecurity.MaxLocalStateBytes)
                 {
                     return new HashSet<int>();
                 }

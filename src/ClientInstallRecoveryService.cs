@@ -98,7 +98,7 @@ namespace JalraTec
         {
             try
             {
-                if (!File.Exists(localConfigPath) || new FileInfo(localConfigPath).Length > 128 * 1024)
+                if (!File.Exists(localConfigPath) || new FileInfo(localConfigPath).Length > LauncherSecurity.MaxLocalStateBytes)
                 {
                     return "";
                 }

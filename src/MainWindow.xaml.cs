@@ -208,7 +208,7 @@ namespace JalraTec {
                     return;
                 }
 
-                string responseJson = await DownloadTextWithLimitAsync(apiUri, 64 * 1024);
+                string responseJson = await DownloadTextWithLimitAsync(apiUri, LauncherSecurity.MaxStatusPayloadBytes);
                 int playersOnline;
                 // If the JSON cannot be read, the "--" set above stays, and the tooltip is left
                 // unchanged.
@@ -239,7 +239,7 @@ namespace JalraTec {
                     return;
                 }
 
-                string responseJson = await DownloadTextWithLimitAsync(changelogUri, 128 * 1024);
+                string responseJson = await DownloadTextWithLimitAsync(changelogUri, LauncherSecurity.MaxChangelogPayloadBytes);
                 List<LauncherChangelogEntry> loadedEntries;
                 if (ChangelogService.TryReadEntries(responseJson, out loadedEntries)) {
                     changelogEntries = loadedEntries;
@@ -464,7 +464,7 @@ namespace JalraTec {
 
             try {
                 FileInfo configInfo = new FileInfo(localConfigPath);
-                if (configInfo.Length > 128 * 1024) {
+                if (configInfo.Length > LauncherSecurity.MaxLocalStateBytes) {
                     return "";
                 }
 
@@ -608,12 +608,12 @@ namespace JalraTec {
                             long? contentLength = response.Content.Headers.ContentLength;
                             // The limit is 10 MiB, checked against the header here and against the
                             // bytes copied below.
-                            if (contentLength.HasValue && contentLength.Value > 10L * 1024 * 1024) {
+                            if (contentLength.HasValue && contentLength.Value > LauncherSecurity.MaxRemoteImageBytes) {
                                 throw new InvalidOperationException("Remote image is too large.");
                             }
                             using (Stream input = response.Content.ReadAsStreamAsync().Result)
                             using (FileStream output = new FileStream(localPath, FileMode.Create, FileAccess.Write, FileShare.None)) {
-                                CopyWithLimit(input, output, 10L * 1024 * 1024);
+                                CopyWithLimit(input, output, LauncherSecurity.MaxRemoteImageBytes);
                             }
                             return localPath;
                         }
@@ -952,7 +952,7 @@ namespace JalraTec {
         private async Task DownloadClientPackageAsync(LauncherConfig.ServerConfig server, ServerButtonState state, Uri initialUri, string targetPath, bool bypassCache) {
             // The configured size limit is clamped to a positive value of at most 2 GiB, with 2
             // GiB as the default. VerifyClientPackage uses the same formula, so both checks agree.
-            long maxZipBytes = LauncherSecurity.SafePositiveLimit(server.maxClientZipBytes, 2L * 1024 * 1024 * 1024, 2L * 1024 * 1024 * 1024);
+            long maxZipBytes = LauncherSecurity.SafePositiveLimit(server.maxClientZipBytes, LauncherSecurity.DefaultMaxClientZipBytes, LauncherSecurity.DefaultMaxClientZipBytes);
             Uri currentUri = bypassCache ? LauncherSecurity.AddCacheBuster(initialUri, "clientPackage") : initialUri;
             using (HttpClientHandler handler = new HttpClientHandler()) {
                 handler.AllowAutoRedirect = false;
@@ -1107,7 +1107,7 @@ namespace JalraTec {
                 SafeZipExtractor.ExtractToDirectory(
                     GetZipPath(server),
                     stagingPath,
-                    LauncherSecurity.SafePositiveLimit(server.maxExtractedBytes, 8L * 1024 * 1024 * 1024, 8L * 1024 * 1024 * 1024),
+                    LauncherSecurity.SafePositiveLimit(server.maxExtractedBytes, LauncherSecurity.DefaultMaxExtractedClientBytes, LauncherSecurity.DefaultMaxExtractedClientBytes),
                     true);
                 // The client is checked a second time after extraction, because a large extract
                 // leaves time for the player to start the game. Moving files under a running
@@ -1183,7 +1183,7 @@ namespace JalraTec {
                 throw new InvalidOperationException("Client package was not downloaded.");
             }
 
-            long maxZipBytes = LauncherSecurity.SafePositiveLimit(server.maxClientZipBytes, 2L * 1024 * 1024 * 1024, 2L * 1024 * 1024 * 1024);
+            long maxZipBytes = LauncherSecurity.SafePositiveLimit(server.maxClientZipBytes, LauncherSecurity.DefaultMaxClientZipBytes, LauncherSecurity.DefaultMaxClientZipBytes);
             if (packageInfo.Length > maxZipBytes) {
                 throw new InvalidOperationException("Client package is too large.");
             }

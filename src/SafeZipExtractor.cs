@@ -35,13 +35,13 @@ namespace JalraTec
                     count++;
                     // Counts every entry, including directories and skipped ones, so the limit
                     // also bounds loop work.
-                    if (count > 200000)
+                    if (count > LauncherSecurity.MaxZipEntries)
                     {
                         throw new InvalidOperationException("Client package contains too many files.");
                     }
 
                     // Measured on the raw archive name, before the package root is stripped.
-                    if (entry.FileName.Length > 260)
+                    if (entry.FileName.Length > LauncherSecurity.MaxZipEntryNameLength)
                     {
                         throw new InvalidOperationException("Client package contains a path that is too long.");
                     }
@@ -73,7 +73,7 @@ namespace JalraTec
 
                     // The declared size is only a hint; CopyEntryWithLimit enforces the same 2 GiB
                     // cap on bytes actually read.
-                    if (entry.UncompressedSize > 2147483648L)
+                    if (entry.UncompressedSize > LauncherSecurity.DefaultMaxExtractedFileBytes)
                     {
                         throw new InvalidOperationException("Client package contains a file that is too large.");
                     }
@@ -90,7 +90,7 @@ namespace JalraTec
                     using (Stream source = entry.OpenReader())
                     using (FileStream target = new FileStream(combined, FileMode.Create, FileAccess.Write, FileShare.None))
                     {
-                        long written = CopyEntryWithLimit(source, target, 2147483648L);
+                        long written = CopyEntryWithLimit(source, target, LauncherSecurity.DefaultMaxExtractedFileBytes);
                         total += written;
 
                         // Checked after each file, so the last file may be fully written before
