@@ -260,7 +260,7 @@ namespace JalraTec
             {
                 using (var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(installerPath)))
                 {
-                    string publisher = cert.GetNameInfo(System.Security.Cryptography.X509Certificates.X509NameType.SimpleName, false);
+                    string publisher = cert.GetNameInfo(X509NameType.SimpleName, false);
                     if (!string.Equals(publisher, "Microsoft Corporation", StringComparison.OrdinalIgnoreCase))
                         throw new InvalidOperationException("Microsoft Visual C++ installer signature has an unexpected publisher.");
                 }

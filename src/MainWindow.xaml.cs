@@ -101,8 +101,7 @@ namespace JalraTec {
             // The bundled assets are shown right away. The remote images replace them only if they
             // download, so a slow or failed fetch never leaves the window blank.
             mainGrid.Background = new ImageBrush(LoadBitmap("background.png")) { Stretch = Stretch.UniformToFill, Opacity = 100 };
-            System.Windows.Media.Imaging.BitmapImage logoImage = LoadBitmap("logo.png");
-            ImageLogoServer.Source = logoImage;
+            ImageLogoServer.Source = LoadBitmap("logo.png");
             LoadRemoteVisualsAsync();
             if (!string.IsNullOrWhiteSpace(launcherConfig.genesisTitle)) {
                 genesisTitle.Text = LauncherSecurity.SanitizeDisplayText(launcherConfig.genesisTitle, 40);
@@ -2144,8 +2143,7 @@ namespace JalraTec {
             string scriptPath = Path.Combine(updateRoot, "apply-launcher-update.cmd");
             string launcherDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             string launcherPath = Assembly.GetExecutingAssembly().Location.Replace(".dll", ".exe");
-            int processId = Process.GetCurrentProcess().Id;
-            string safeProcessId = processId.ToString();
+            string safeProcessId = Process.GetCurrentProcess().Id.ToString();
             // The self-update copies the whole payload over the launcher folder and backs that
             // folder up with robocopy /E. It is refused when the launcher folder overlaps client
             // data, so client files are never swept into the launcher backup or overwritten.
